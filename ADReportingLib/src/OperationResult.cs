@@ -1,0 +1,8 @@
+namespace ADReportingLib
+{
+    public class OperationResult
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+    }
+}
