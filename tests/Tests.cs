@@ -24,7 +24,7 @@ public class Tests
     {
         var file = Path.Combine(Path.GetTempPath(), name + ".csv");
         File.WriteAllLines(file, csv);
-        return new ScheduleTask { Name = name, Enabled = true, TimeType = type, RepeatAfter = 2, StartAt = DateTime.Now.AddHours(-1).ToString("s"), DirectoryPath = path, UserName = "cn=admin,dc=toolkit,dc=test", Password = "secret", CsvFile = file };
+        return new ScheduleTask { Name = name, Enabled = true, TimeType = type, RepeatAfter = 2, StartAt = DateTime.Now.AddHours(-1).ToString(GlobalConfig.SchedulerDateTimeFormat), DirectoryPath = path, UserName = "cn=admin,dc=toolkit,dc=test", Password = "secret", CsvFile = file };
     }
 
     static string Read(string account, string attribute)
@@ -72,10 +72,10 @@ public class Tests
     {
         var lastNext = DateTime.Now.AddDays(-1);
         var week = NewTask("week", TaskTimeType.WeekOfDays, Unreachable, "sAMAccountName,title", "asmith,x");
-        week.NextRunTime = lastNext.ToString("s");
+        week.NextRunTime = lastNext.ToString(GlobalConfig.SchedulerDateTimeFormat);
         week.Days = new List<DayOfWeek> { lastNext.DayOfWeek, (DayOfWeek)(((int)lastNext.DayOfWeek + 3) % 7) };
         var notDue = NewTask("notdue", TaskTimeType.Days, Unreachable, "sAMAccountName");
-        notDue.NextRunTime = DateTime.Now.AddDays(1).ToString("s");
+        notDue.NextRunTime = DateTime.Now.AddDays(1).ToString(GlobalConfig.SchedulerDateTimeFormat);
         var disabled = NewTask("disabled", TaskTimeType.Days, Unreachable, "sAMAccountName");
         disabled.Enabled = false;
         var invalid = NewTask("invalid", TaskTimeType.Days, Unreachable, "sAMAccountName");

@@ -21,6 +21,7 @@ namespace ActiveDirectoryToolkit.Toolkit.Tools
             try
             {
                 var rows = File.ReadAllLines(task.CsvFile).Where(l => l.Trim().Length > 0).Select(l => l.Split(',').Select(c => c.Trim()).ToArray()).ToList();
+                var header = rows.FirstOrDefault();
                 var notFound = new List<string>();
                 using (var root = new DirectoryEntry(task.DirectoryPath, task.UserName, task.Password))
                 {
@@ -36,11 +37,11 @@ namespace ActiveDirectoryToolkit.Toolkit.Tools
                             }
                             using (var entry = found.GetDirectoryEntry())
                             {
-                                for (int i = 1; i < row.Length && i < rows[0].Length; i++)
+                                for (int i = 1; i < row.Length && i < header.Length; i++)
                                 {
                                     if (row[i].Length > 0)
                                     {
-                                        entry.Properties[rows[0][i]].Value = row[i];
+                                        entry.Properties[header[i]].Value = row[i];
                                     }
                                 }
                                 entry.CommitChanges();
