@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.DirectoryServices;
 using System.IO;
 using System.Linq;
@@ -50,6 +51,8 @@ public class Tests
     public void ServiceStartRunsDueTaskAndSavesIt()
     {
         new TaskConfig { TaskList = { NewTask("start", TaskTimeType.Days, StandIn, "sAMAccountName,title", "bjones,Operator") } }.Save();
+        // Mono keeps the event logs in files here; a fresh folder means a first start.
+        Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
         using (var service = new ActiveDirectoryToolkitService.ActiveDirectoryToolkitService())
         {
             Call(service, "OnStart", new object[] { new string[0] });
@@ -64,6 +67,7 @@ public class Tests
             AssertDaysFromNow(0, task.LastRunTime);
             AssertDaysFromNow(2, task.NextRunTime);
             Assert.Equal("Operator", Read("bjones", "title"));
+            Assert.Contains(new EventLog("Application").Entries.Cast<EventLogEntry>(), e => e.Source == GlobalConfig.ServiceNameShort && e.Message == "Starting service schedule.");
         }
     }
 

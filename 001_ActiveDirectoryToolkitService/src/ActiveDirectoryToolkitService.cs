@@ -14,6 +14,7 @@ namespace ActiveDirectoryToolkitService
         private System.Timers.Timer ScheduleTimer;
         private EventLog eventLog;
         private System.ComponentModel.IContainer components;
+        private volatile bool Stopping;
         private static int MilliSecondsInOneMinute = 60000;
         private static int MilliSecondsInOneHour = MilliSecondsInOneMinute * 60;
 
@@ -39,11 +40,11 @@ namespace ActiveDirectoryToolkitService
 
                 if (!EventLog.SourceExists(this.ServiceName))
                 {
-                        EventLog.CreateEventSource(this.ServiceName, "Appliacation");
+                        EventLog.CreateEventSource(this.ServiceName, "Application");
                 }
                 eventLog = new System.Diagnostics.EventLog();
                 ((System.ComponentModel.ISupportInitialize)(this.eventLog)).BeginInit();
-                this.eventLog.Log = "Appliacation";
+                this.eventLog.Log = "Application";
                 this.eventLog.Source = this.ServiceName;
 
                 this.CanShutdown = true;
@@ -104,6 +105,8 @@ namespace ActiveDirectoryToolkitService
             // otherwise the service would stop checking until restarted.
             try
             {
+                // A stop during the pass leaves the timer off.
+                if (Stopping) return;
                 ScheduleTimer.Enabled = true;
                 ScheduleTimer.Interval = this.ServiceInterval;
                 ScheduleTimer.Start();
@@ -141,6 +144,7 @@ namespace ActiveDirectoryToolkitService
         {
             try
             {
+                Stopping = false;
                 this.InitializeService();
             }
             catch (Exception ex)
@@ -151,12 +155,13 @@ namespace ActiveDirectoryToolkitService
 
         /// <summary>
         /// Stopping the timer does not abort a tick already running; that schedule pass completes
-        /// on its own thread.
+        /// on its own thread and does not re-arm the timer.
         /// </summary>
         protected override void OnStop()
         {
             try
             {
+                Stopping = true;
                 if (ScheduleTimer != null)
                 {
                     ScheduleTimer.Stop();
@@ -185,7 +190,7 @@ namespace ActiveDirectoryToolkitService
         {
             try
             {
-                System.Diagnostics.EventLog.WriteEntry(this.eventLog.Source, message, EventLogEntryType.Information);
+                System.Diagnostics.EventLog.WriteEntry(this.eventLog.Source, message, EventLogEntryType.Error);
                 Logger.Error(message);
             }
             catch (Exception)

@@ -21,6 +21,7 @@ namespace InstallerHelperLib
         using (var service = new System.ServiceProcess.ServiceController(ADReportingLib.Config.GlobalConfig.ServiceNameShort))
         {
           service.Stop();
+          service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
         }
       }
       catch (Exception) { }
