@@ -237,14 +237,14 @@ namespace ActiveDirectoryToolkitService
         public static ADReportingLib.OperationResult ExecuteTask()
         {
             ADReportingLib.OperationResult r = new ADReportingLib.OperationResult();
-            var Task = ADReportingLib.Config.TaskConfig.Load();
+            var taskConfig = ADReportingLib.Config.TaskConfig.Load();
 
             try
             {
                 var updater = new ActiveDirectoryToolkit.Toolkit.Tools.UserAndComputerUpdater();
                 // Disabled tasks are neither run nor rescheduled; their stored times stay
                 // unchanged.
-                foreach (var task in Task.TaskList.Where(t => t.Enabled))
+                foreach (var task in taskConfig.TaskList.Where(t => t.Enabled))
                 {
                     var valid = task.Verify();
                     if (valid.Success)
@@ -292,9 +292,8 @@ namespace ActiveDirectoryToolkitService
 
                                 //WeekOfDays
                                 case ADReportingLib.Config.TaskTimeType.WeekOfDays:
-                                    List<int> storeDays = new List<int>();
-                                    storeDays = (!String.IsNullOrEmpty(task.NextRunTime)) ? ActiveDirectoryToolkit.Toolkit.Forms.NewScheduleTask.Next(DateTime.Parse(task.NextRunTime), task.Days) : ActiveDirectoryToolkit.Toolkit.Forms.NewScheduleTask.Next(DateTime.Parse(task.StartAt), task.Days);
-                                    int daysleft = storeDays.Min();
+                                    List<int> daysToEachDay = (!String.IsNullOrEmpty(task.NextRunTime)) ? ActiveDirectoryToolkit.Toolkit.Forms.NewScheduleTask.Next(DateTime.Parse(task.NextRunTime), task.Days) : ActiveDirectoryToolkit.Toolkit.Forms.NewScheduleTask.Next(DateTime.Parse(task.StartAt), task.Days);
+                                    int daysleft = daysToEachDay.Min();
                                    
                                     // The offset comes from the previous NextRunTime or StartAt
                                     // but is added to now, so a late run shifts later runs by the
@@ -332,7 +331,7 @@ namespace ActiveDirectoryToolkitService
             }
             // Saved outside the try, so LastRunTime, LastStatus and NextRunTime of tasks handled
             // before an exception are still written back.
-            Task.Save();
+            taskConfig.Save();
             return r;
         }
     }
